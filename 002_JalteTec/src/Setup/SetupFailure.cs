@@ -37,7 +37,7 @@ namespace JalteTec.Setup {
 		/// Checks run top to bottom and the first match wins, so 225/226 take precedence over
 		/// everything else.
 		/// </summary>
-		internal static SetupFailure From(string step, int? nativeCode, int? exitCode) {
+		internal static SetupFailure From(string step, int? nativeCode = null, int? exitCode = null) {
 			if (nativeCode == 225 || nativeCode == 226) return New("blocked", "Windows заблокировала файл", "Защита не разрешила запустить компонент JALTETEC.\nУстановка остановлена. Передай сведения об ошибке в поддержку.");
 			if (nativeCode == 2 || nativeCode == 3 || exitCode == 2) return New("missing", "Не найден компонент установки", "Нужный файл отсутствует. Проверь журнал защиты Windows\nи передай отчёт в поддержку PRIME.");
 			if (nativeCode == 5) return New("access", "Windows отказала в доступе", "Установщику не удалось получить доступ к файлу.\nСохрани отчёт и передай его в поддержку PRIME.");
