@@ -43,6 +43,8 @@ namespace JalteTec.RustPlus
         private DateTime tokensAt = DateTime.UtcNow;
 
         public int MapTimeoutMs = 60000;
+        /// <summary>Адрес сокетов Rust+ до ID сервера; по умолчанию прокси Facepunch.</summary>
+        public string ServerBase = "wss://companion-rust.facepunch.com/socket/";
 
         public bool UseFacepunchProxy { get { return true; } }
         public bool AutoReconnect = true;
@@ -52,7 +54,7 @@ namespace JalteTec.RustPlus
         public bool IsRunning { get { return worker != null && !stopping; } }
         public int QueueLength { get { return sendQueue.Count + priorityQueue.Count; } }
         public DateTime ConnectedAt { get { return connectedAt; } }
-        public string Address { get { return "wss://companion-rust.facepunch.com/socket/" + serverId.ToString("D"); } }
+        public string Address { get { return ServerBase + serverId.ToString("D"); } }
 
         public CompanionRustClient(Guid serverId, string authToken, ulong playerId, int playerToken)
         {
