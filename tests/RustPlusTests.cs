@@ -38,12 +38,17 @@ public class RustPlusProtocolTests
     static ProtoWriter Of(Action<ProtoWriter> fill) { var w = new ProtoWriter(); fill(w); return w; }
 
     [Fact]
-    public void ResponsesGiveTheirSeqAndSuccessOrError()
+    public void ResponsesGiveTheirSeqSuccessOrErrorAndTheMap()
     {
         var ok = RpMessage.Decode(Build(m => m.Message(1, Of(r => { r.Varint(1, 7); r.Message(4, new ProtoWriter()); }))));
         Assert.Equal(7u, ok.Response.Seq); Assert.True(ok.Response.Success); Assert.Null(ok.Response.Error); Assert.Null(ok.Broadcast);
         var failed = RpMessage.Decode(Build(m => m.Message(1, Of(r => { r.Varint(1, 9); r.Message(5, Of(e => e.Text(1, "access_denied"))); }))));
         Assert.Equal(9u, failed.Response.Seq); Assert.False(failed.Response.Success); Assert.Equal("access_denied", failed.Response.Error);
+        var map = RpMessage.Decode(Build(m => m.Message(1, Of(r => { r.Varint(1, 3); r.Message(8, Of(a => { a.Varint(1, 2000); a.Varint(2, 1500); a.Bytes(3, new byte[] { 0xFF, 0xD8, 0xFF }); a.Varint(4, 500); })); }))));
+        Assert.Equal(3u, map.Response.Seq); Assert.True(map.Response.Success); Assert.Null(map.Response.Error);
+        Assert.Equal(2000u, map.Response.MapWidth); Assert.Equal(1500u, map.Response.MapHeight); Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF }, map.Response.MapJpeg);
+        var camera = RpMessage.Decode(Build(m => m.Message(1, Of(r => { r.Varint(1, 4); r.Message(20, Of(c => c.Varint(1, 160))); }))));
+        Assert.True(camera.Response.Success); Assert.Null(camera.Response.MapJpeg);
     }
 
     [Fact]
@@ -107,7 +112,7 @@ public class CompanionRustClientTests : IDisposable
     }
 
     [Fact]
-    public void ATeamMessageAndAnEntitySwitchAreAnsweredAndBroadcast()
+    public void ATeamMessageAnEntitySwitchAndTheMapAreAnswered()
     {
         using (var client = Client())
         {
@@ -121,6 +126,10 @@ public class CompanionRustClientTests : IDisposable
             var entity = client.Send(new RpRequest { Kind = RpRequestKind.SetEntityValue, EntityId = 77, Value = true });
             Assert.True(Await(client, e => e.Kind == RpEventKind.Response && e.Seq == entity).Message.Response.Success);
             Assert.Equal(77u, Await(client, e => e.Kind == RpEventKind.Broadcast && e.Message.Broadcast.Kind == RpBroadcastKind.EntityChanged).Message.Broadcast.EntityId);
+            var map = client.Send(new RpRequest { Kind = RpRequestKind.GetMap });
+            var reply = Await(client, e => e.Kind == RpEventKind.Response && e.Seq == map).Message.Response;
+            Assert.True(reply.Success); Assert.Equal(CompanionServer.MapSize, reply.MapWidth); Assert.Equal(CompanionServer.MapSize, reply.MapHeight);
+            Assert.Equal(new byte[] { 0xFF, 0xD8 }, reply.MapJpeg.Take(2));
         }
     }
 

@@ -76,6 +76,9 @@ namespace JalteTec.RustPlus
         public bool Success;
         /// <summary>Текст ошибки сервера, или null.</summary>
         public string Error;
+        /// <summary>Карта ответа на GetMap (AppMap): размеры и JPEG; 0 и null у других ответов.</summary>
+        public uint MapWidth, MapHeight;
+        public byte[] MapJpeg;
     }
 
     public sealed class RpBroadcast
@@ -116,8 +119,22 @@ namespace JalteTec.RustPlus
             while (r.Next(out field, out wire))
             {
                 if (field == 1 && wire == 0) response.Seq = (uint)r.Varint();
-                else if (field == 4 && wire == 2) { r.Message(); response.Success = true; }
                 else if (field == 5 && wire == 2) response.Error = FirstText(r.Message(), 1) ?? string.Empty;
+                else if (field == 8 && wire == 2)
+                {
+                    response.Success = true;
+                    ProtoReader map = r.Message();
+                    int f, w;
+                    while (map.Next(out f, out w))
+                    {
+                        if (f == 1 && w == 0) response.MapWidth = (uint)map.Varint();
+                        else if (f == 2 && w == 0) response.MapHeight = (uint)map.Varint();
+                        else if (f == 3 && w == 2) response.MapJpeg = map.Bytes();
+                        else map.Skip(w);
+                    }
+                }
+                // The empty success (4) and a reply's other data (info, camera info, ...) count as success.
+                else if (field >= 4 && wire == 2) { r.Message(); response.Success = true; }
                 else r.Skip(wire);
             }
             return response;
@@ -257,6 +274,14 @@ namespace JalteTec.RustPlus
         }
 
         public string Text() { ProtoReader slice = Message(); return Utf8.GetString(data, slice.pos, slice.end - slice.pos); }
+
+        public byte[] Bytes()
+        {
+            ProtoReader slice = Message();
+            byte[] bytes = new byte[slice.end - slice.pos];
+            Array.Copy(data, slice.pos, bytes, 0, bytes.Length);
+            return bytes;
+        }
 
         public void Skip(int wire)
         {

@@ -1,10 +1,13 @@
 // Stand-in: a plain Rust+ companion server on 127.0.0.1 for this machine, where the Facepunch proxy and a game
 // server cannot be reached. It is not the game's server: it accepts the WebSocket of one server id and auth token,
-// checks the player, answers every request with its seq and sends team messages and entity switches back as
-// broadcasts. The handshake and the frames are read from the TCP stream by hand (Mono's HttpListener WebSocket
-// accept hangs), and AppRequest is decoded here with its own code, not the library's.
+// checks the player, answers every request with its seq (getMap with a blank map of its own) and sends team
+// messages and entity switches back as broadcasts. The handshake and the frames are read from the TCP stream by
+// hand (Mono's HttpListener WebSocket accept hangs), and AppRequest is decoded here with its own code, not the
+// library's.
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -28,6 +31,8 @@ namespace JalteTec.RustPlus.StandIn
         public int ReplyDelayMs;
         /// <summary>Requests read so far.</summary>
         public int Received;
+        /// <summary>Width and height of the stand-in's map, in the getMap answer.</summary>
+        public const uint MapSize = 2000;
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
 
         public CompanionServer(int port, Guid serverId, string authToken, ulong playerId, int playerToken)
@@ -195,8 +200,8 @@ namespace JalteTec.RustPlus.StandIn
         }
 
         /// <summary>
-        /// Answers one AppRequest: an error for another player or a malformed request, else
-        /// success; a team message and an entity switch are also broadcast to every connection.
+        /// Answers one AppRequest: an error for another player or a malformed request, the map for
+        /// getMap, else success; a team message and an entity switch are also broadcast to every connection.
         /// </summary>
         private void Answer(Connection connection, byte[] data)
         {
@@ -224,7 +229,9 @@ namespace JalteTec.RustPlus.StandIn
             catch (Exception) { error = "malformed_request"; }
 
             Message response = new Message().Number(1, seq);
-            response.Child(error == null ? 4 : 5, error == null ? new Message() : new Message().Text(1, error));
+            if (error != null) response.Child(5, new Message().Text(1, error));
+            else if (request == 10) response.Child(8, new Message().Number(1, MapSize).Number(2, MapSize).Block(3, BlankJpeg()));
+            else response.Child(4, new Message());
             Send(connection, 2, new Message().Child(1, response).Bytes());
             if (error != null) return;
 
@@ -254,6 +261,17 @@ namespace JalteTec.RustPlus.StandIn
             foreach (Connection c in all)
             {
                 try { Send(c, 2, bytes); } catch (Exception) { }
+            }
+        }
+
+        /// <summary>A small blank placeholder image, the map picture the stand-in sends.</summary>
+        private static byte[] BlankJpeg()
+        {
+            using (Bitmap blank = new Bitmap(16, 16))
+            using (MemoryStream image = new MemoryStream())
+            {
+                blank.Save(image, ImageFormat.Jpeg);
+                return image.ToArray();
             }
         }
 
