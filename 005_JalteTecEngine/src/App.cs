@@ -62,6 +62,10 @@ namespace JalteTec.Engine
             var window = (Window)XamlReader.Parse(Layout);
             T Get<T>(string name) where T : class { return window.FindName(name) as T; }
             var rows = new ObservableCollection<ApplicationRow>();
+            // IconStore answers null at once past 128 waiting jobs, so at most 128 rows wait for their icon;
+            // a row not asked yet is asked on a later refresh, and every row is asked once.
+            var asked = new HashSet<ApplicationRow>();
+            int waiting = 0;
             var list = Get<ListView>("Rows"); list.ItemsSource = rows;
             Func<ApplicationRow> selected = () => list.SelectedItem as ApplicationRow;
             string Tag(string name) { return (string)((ComboBoxItem)Get<ComboBox>(name).SelectedItem).Tag; }
@@ -89,8 +93,12 @@ namespace JalteTec.Engine
                     {
                         item = new ApplicationRow { Key = key, Path = process.Path, Name = process.Name };
                         rows.Add(item);
+                    }
+                    if (waiting < 128 && asked.Add(item))
+                    {
+                        waiting++;
                         var filled = item;
-                        IconStore.Get(process.Path).ContinueWith(icon => { filled.Icon = icon.Result; filled.Changed(); }, TaskScheduler.FromCurrentSynchronizationContext());
+                        IconStore.Get(process.Path).ContinueWith(icon => { waiting--; filled.Icon = icon.Result; filled.Changed(); }, TaskScheduler.FromCurrentSynchronizationContext());
                     }
                     var rule = rules.FirstOrDefault(r => string.Equals(Path.GetFullPath(r.Path), Path.GetFullPath(process.Path), StringComparison.OrdinalIgnoreCase));
                     item.Cpu = process.Cpu; item.MemoryMb = Math.Round(process.PrivateBytes / 1048576.0, 1);
@@ -100,7 +108,7 @@ namespace JalteTec.Engine
                     item.Subtitle = item.Game ? "Игра" : !item.CanManage ? process.Reason : item.Applied ? "Изменено движком" : "";
                     item.Changed();
                 }
-                foreach (var gone in rows.Where(r => !keep.Contains(r.Key)).ToList()) rows.Remove(gone);
+                foreach (var gone in rows.Where(r => !keep.Contains(r.Key)).ToList()) { rows.Remove(gone); asked.Remove(gone); }
             };
 
             EngineUiRuntime.Changed += delegate { show(); };
