@@ -33,6 +33,20 @@ namespace JalteTec.Setup
                 journal.Write("wizard", "PRIME " + wizardVersion + "; Windows=" + Environment.OSVersion.Version);
                 try
                 {
+                    // An uninstall from the Windows entry runs the setup inside <target>, which cannot be deleted
+                    // while it runs (nor while it is a current directory): a copy in a fresh TEMP folder runs it
+                    // with the same arguments instead.
+                    var self = Assembly.GetExecutingAssembly().Location;
+                    if (args[0] == "uninstall" && InstalledProcesses.UnderRoot(self, args[3]))
+                    {
+                        var copy = Path.Combine(Path.GetTempPath(), "JalteTec.Setup." + Guid.NewGuid().ToString("N"), Path.GetFileName(self));
+                        Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                        File.Copy(self, copy);
+                        if (File.Exists(self + ".config")) { File.Copy(self + ".config", copy + ".config"); }
+                        journal.Write("wizard", "Uninstall continues from a copy: " + copy);
+                        Process.Start(new ProcessStartInfo(copy, "\"" + string.Join("\" \"", args) + "\"") { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(copy) }).Dispose();
+                        return 0;
+                    }
                     // The global mutex allows one wizard per machine across sessions; WaitOne(0)
                     // tests it without blocking.
                     using (var single = new Mutex(false, @"Global\JalteTec.Setup"))
