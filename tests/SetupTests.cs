@@ -366,6 +366,21 @@ public class SetupJournalTests
         Assert.False(journal.Text.StartsWith("earlier"));
         Assert.EndsWith(new string('y', 4000) + "\r\n", files["good"]);
     }
+
+    [Fact]
+    public void AFileThatFailsMidSessionHandsEveryLineToTheNextFile()
+    {
+        var files = new Dictionary<string, string>(); var broken = false;
+        var journal = new SetupJournal(new[] { "first", "second" }, "none",
+            (p, t) => { if (broken && p == "first") throw new IOException(); files[p] = (files.ContainsKey(p) ? files[p] : "") + t; },
+            p => p == "second" ? "earlier\r\n" : "");
+        journal.Write("a", "one");
+        broken = true;
+        journal.Write("b", "two");
+        Assert.Equal("second", journal.SavedPath);
+        Assert.Contains("[a] one\r\n", files["second"]);
+        Assert.EndsWith("[b] two\r\n", files["second"]);
+    }
 }
 
 public class SetupFailureTests

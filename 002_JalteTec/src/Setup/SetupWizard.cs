@@ -29,7 +29,7 @@ namespace JalteTec.Setup
         private bool automaticStarted;
         private CheckBox restoreChoice, keepChoice;
         private Window window; private InstallResult result; private bool working, canCancel; private volatile bool cancel;
-        private bool motionPaused;
+        private bool motionPaused, launchFailed;
         private int artIndex;
         private Rectangle[] art; private readonly List<ImageBrush> pictures = new List<ImageBrush>();
         private readonly DispatcherTimer slides = new DispatcherTimer { Interval = TimeSpan.FromSeconds(6.5) };
@@ -66,9 +66,9 @@ namespace JalteTec.Setup
             Get<Button>("BtnInstall").Click += (s,e)=>Start(); Get<Button>("BtnWaitRetry").Click += (s,e)=>Start();
             Get<Button>("BtnWaitLater").Click += (s,e)=>RequestClose(); Get<Button>("BtnWaitReport").Click += (s,e)=>Export();
             Get<Button>("BtnCancel").Click += (s,e)=>RequestClose(); Get<Button>("BtnClose").Click += (s,e)=>RequestClose();
-            // This button changes role. After a successful install, or at any time during
-            // uninstall, it saves the report; otherwise it closes.
-            Get<Button>("BtnErrClose").Click += (s,e)=> { if ((result?.Ok ?? false) || uninstall) Export(); else RequestClose(); }; Get<Button>("BtnMin").Click += (s,e)=>window.WindowState=WindowState.Minimized;
+            // This button changes role. After a successful install, after a failed launch, or at
+            // any time during uninstall, it saves the report; otherwise it closes.
+            Get<Button>("BtnErrClose").Click += (s,e)=> { if ((result?.Ok ?? false) || launchFailed || uninstall) Export(); else RequestClose(); }; Get<Button>("BtnMin").Click += (s,e)=>window.WindowState=WindowState.Minimized;
             // Finish depends on the outcome. A successful uninstall closes the window, and a
             // retryable uninstall failure returns to the welcome page. An install that succeeded
             // or restored the previous version launches the app; any other result saves the
@@ -163,7 +163,7 @@ namespace JalteTec.Setup
             // open with a note and a button to save the report.
             try { string failure; if(!PackageIntegrity.Verify(target, out failure)) throw new IOException(failure);
                 Process.Start(new ProcessStartInfo(Path.Combine(target,"JalteTec.exe")){UseShellExecute=true,WorkingDirectory=target}); window.Close(); }
-            catch(Exception e){ journal.Write("launch", e.GetType().Name); Get<TextBlock>("TxtDoneNote").Text="Приложение не открылось. Отчёт доступен через кнопку ниже."; Get<TextBlock>("TxtDoneNote").Visibility=Visibility.Visible; Get<Button>("BtnErrClose").Content="Сохранить отчёт"; Get<Button>("BtnErrClose").Visibility=Visibility.Visible; }
+            catch(Exception e){ journal.Write("launch", e.GetType().Name); launchFailed=true; Get<TextBlock>("TxtDoneNote").Text="Приложение не открылось. Отчёт доступен через кнопку ниже."; Get<TextBlock>("TxtDoneNote").Visibility=Visibility.Visible; Get<Button>("BtnErrClose").Content="Сохранить отчёт"; Get<Button>("BtnErrClose").Visibility=Visibility.Visible; }
         }
         private async void Start() {
             // The working flag blocks re-entry from double clicks or Retry, and every run starts

@@ -63,13 +63,13 @@ namespace JalteTec.Setup
                 var path = candidates.Dequeue(); if (string.IsNullOrWhiteSpace(path)) { continue; }
                 try
                 {
-                    var existing = read(path);
+                    var existing = read(path); var unsaved = memory.ToString();
                     // Earlier text from the same file is put first only if it still fits within
                     // the limit.
                     if (!string.IsNullOrEmpty(existing) && memory.Length + existing.Length <= Limit) { memory.Insert(0, Clean(existing)); }
-                    // A new or empty file gets the whole memory; an existing one gets only the new
-                    // line, since the older lines are already in it.
-                    append(path, string.IsNullOrEmpty(existing) ? memory.ToString() : line);
+                    // The file gets the memory as it was before its own text was put first: every
+                    // line of this session, also when an earlier file failed mid-session.
+                    append(path, unsaved);
                     SavedPath = path;
                 }
                 catch { }
