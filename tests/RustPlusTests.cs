@@ -147,6 +147,24 @@ public class CompanionRustClientTests : IDisposable
     }
 
     [Fact]
+    public void APlayerActionGoesBeforeABackgroundRequestWaitingForTheReserve()
+    {
+        using (var client = Client())
+        {
+            Await(client, e => e.Kind == RpEventKind.Open);
+            uint last = 0;
+            for (var i = 0; i < 5; i++) last = client.Send(new RpRequest { Kind = RpRequestKind.GetMap });
+            var timer = Stopwatch.StartNew();
+            while (server.Received < 4 && timer.Elapsed.TotalSeconds < 10) Thread.Sleep(20);
+            Thread.Sleep(200);
+            var entity = client.Send(new RpRequest { Kind = RpRequestKind.SetEntityValue, EntityId = 5, Value = true });
+            Await(client, e => e.Kind == RpEventKind.Response && e.Seq == entity);
+            Assert.DoesNotContain(seen, e => e.Kind == RpEventKind.Response && e.Seq == last);
+            Assert.True(Await(client, e => e.Kind == RpEventKind.Response && e.Seq == last).Message.Response.Success);
+        }
+    }
+
+    [Fact]
     public void StopEndsTheSessionAndFailsWhatIsPending()
     {
         server.ReplyDelayMs = 3000;

@@ -362,12 +362,15 @@ namespace JalteTec.RustPlus
             BlockingCollection<KeyValuePair<uint, RpRequest>>[] lanes = new BlockingCollection<KeyValuePair<uint, RpRequest>>[] { priorityQueue, sendQueue };
             try
             {
+                KeyValuePair<uint, RpRequest>? held = null;
                 while (!stopping)
                 {
                     KeyValuePair<uint, RpRequest> item;
                     // Lane index 0 is the priority queue because it comes first in the array; the
-                    // 250 ms timeout lets the loop notice stopping.
-                    int lane = BlockingCollection<KeyValuePair<uint, RpRequest>>.TryTakeFromAny(lanes, out item, 250);
+                    // 250 ms timeout lets the loop notice stopping. A background request that gave
+                    // way to a player action is held and taken up again once no player action waits.
+                    int lane = held == null ? BlockingCollection<KeyValuePair<uint, RpRequest>>.TryTakeFromAny(lanes, out item, 250) : priorityQueue.TryTake(out item) ? 0 : 1;
+                    if (lane == 1 && held != null) { item = held.Value; held = null; }
                     if (lane < 0) continue;
                     if (stopping) break;
                     DateTime waitUntil = DateTime.UtcNow.AddMilliseconds(RequestTimeoutMs);
@@ -376,8 +379,8 @@ namespace JalteTec.RustPlus
 
                     // The priority lane may spend the whole bucket, while background requests must
                     // leave BackgroundReserve tokens untouched, so player actions never wait
-                    // behind polling.
-                    WaitForTokens(item.Value.Cost, lane == 0 ? 0 : BackgroundReserve);
+                    // behind polling: a background request still waiting gives way to them.
+                    if (!WaitForTokens(item.Value.Cost, lane == 0 ? 0 : BackgroundReserve)) { held = item; continue; }
 
                     byte[] bytes = item.Value.Encode(item.Key, PlayerId, PlayerToken);
                     int timeoutMs = item.Value.Kind == RpRequestKind.GetMap ? Math.Max(RequestTimeoutMs, MapTimeoutMs) : RequestTimeoutMs;
@@ -410,8 +413,8 @@ namespace JalteTec.RustPlus
             catch (ArgumentException) { }
         }
 
-        /// <summary>Ждёт, пока накопится бюджет команды.</summary>
-        private void WaitForTokens(double cost, double reserve)
+        /// <summary>Ждёт, пока накопится бюджет команды; false — фоновый запрос уступил действию игрока.</summary>
+        private bool WaitForTokens(double cost, double reserve)
         {
             while (!stopping)
             {
@@ -422,13 +425,15 @@ namespace JalteTec.RustPlus
                 tokensAt = now;
                 // Example: with 5 tokens, a background request of cost 2 needs 2 + 4 = 6 and
                 // waits; a priority request of cost 2 needs 2 and goes at once, leaving 3.
-                if (tokens >= cost + reserve) { tokens -= cost; return; }
+                if (tokens >= cost + reserve) { tokens -= cost; return true; }
+                if (reserve > 0 && priorityQueue.Count > 0) return false;
                 // Sleeps just long enough for the missing tokens at TokenRate, kept between 20 ms
                 // and 1 s so Stop is noticed and short waits do not spin; e.g. missing 1 token
                 // sleeps ceil(1 / 2.7 * 1000) = 371 ms.
                 int sleep = (int)Math.Ceiling((cost + reserve - tokens) / TokenRate * 1000);
                 Thread.Sleep(Math.Max(20, Math.Min(sleep, 1000)));
             }
+            return true;
         }
 
         private void CloseSocket()
