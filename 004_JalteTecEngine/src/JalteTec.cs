@@ -219,7 +219,6 @@ namespace JalteTec.Engine
                                     // the engine keeps running in the paused state.
                                     if (core.State.Leases.Count > 0)
                                         throw new IOException("Есть невосстановленные настройки; движок остаётся в паузе.");
-                                    Quiescing = true;
                                     if (request.Command == "prepare-update")
                                     {
                                         // For prepare-update, the pause state from before the
@@ -228,6 +227,9 @@ namespace JalteTec.Engine
                                         // stored as paused.
                                         core.State.Paused = previouslyPaused; core.Persist();
                                     }
+                                    // Set only after the save, so a failed save leaves the
+                                    // engine running and scanning.
+                                    Quiescing = true;
                                     shutdown = true; break;
                                 default: throw new ArgumentException("Неизвестная команда движка.");
                             }
