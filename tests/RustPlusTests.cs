@@ -157,8 +157,10 @@ public class CompanionRustClientTests : IDisposable
             var timer = Stopwatch.StartNew();
             while (server.Received < 4 && timer.Elapsed.TotalSeconds < 10) Thread.Sleep(20);
             Thread.Sleep(200);
+            timer.Restart();
             var entity = client.Send(new RpRequest { Kind = RpRequestKind.SetEntityValue, EntityId = 5, Value = true });
             Await(client, e => e.Kind == RpEventKind.Response && e.Seq == entity);
+            Assert.InRange(timer.ElapsedMilliseconds, 0, 400);
             Assert.DoesNotContain(seen, e => e.Kind == RpEventKind.Response && e.Seq == last);
             Assert.True(Await(client, e => e.Kind == RpEventKind.Response && e.Seq == last).Message.Response.Success);
         }

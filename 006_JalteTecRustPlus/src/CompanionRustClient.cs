@@ -429,9 +429,10 @@ namespace JalteTec.RustPlus
                 if (reserve > 0 && priorityQueue.Count > 0) return false;
                 // Sleeps just long enough for the missing tokens at TokenRate, kept between 20 ms
                 // and 1 s so Stop is noticed and short waits do not spin; e.g. missing 1 token
-                // sleeps ceil(1 / 2.7 * 1000) = 371 ms.
+                // sleeps ceil(1 / 2.7 * 1000) = 371 ms. A background request sleeps at most 50 ms
+                // at a time, so a player action queued meanwhile is noticed within that.
                 int sleep = (int)Math.Ceiling((cost + reserve - tokens) / TokenRate * 1000);
-                Thread.Sleep(Math.Max(20, Math.Min(sleep, 1000)));
+                Thread.Sleep(Math.Max(20, Math.Min(sleep, reserve > 0 ? 50 : 1000)));
             }
             return true;
         }
