@@ -80,12 +80,12 @@ namespace JalteTec.Setup
 
         internal static int Execute(IInstallOperations ops, string stage, string target, Action<string,string> log, Func<bool> previousMayRestart, Action<bool> relaunch, bool automatic, IFailedAttempt failedAttempt)
         {
-            string target_reason;
+            string targetReason;
             // Both packages must verify first; otherwise a restored "previous" could be an already
             // altered install.
-            if (!PackageIntegrity.Verify(target, out target_reason)) { log("update-preflight", "Previous package rejected: " + target_reason); return Rejected; }
-            string stage_reason;
-            if (!PackageIntegrity.Verify(stage, out stage_reason)) { log("update-preflight", "Staged package rejected: " + stage_reason); return Rejected; }
+            if (!PackageIntegrity.Verify(target, out targetReason)) { log("update-preflight", "Previous package rejected: " + targetReason); return Rejected; }
+            string stageReason;
+            if (!PackageIntegrity.Verify(stage, out stageReason)) { log("update-preflight", "Staged package rejected: " + stageReason); return Rejected; }
 
             string previous = RecoveryRecord.Hash(Path.Combine(target, "package-files.sha256"));
             string replacement = RecoveryRecord.Hash(Path.Combine(stage, "package-files.sha256"));

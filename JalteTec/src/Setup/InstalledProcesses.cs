@@ -79,8 +79,7 @@ namespace JalteTec.Setup
                             string started = "unavailable";
                             try
                             {
-                                DateTime utc = p.StartTime.ToUniversalTime();
-                                started = utc.ToString("O");
+                                started = p.StartTime.ToUniversalTime().ToString("O");
                             }
                             catch { /* access and exit-time races still keep this exact blocker */ }
                             // Component is the path relative to root, e.g. "C:\Program

@@ -167,18 +167,18 @@ namespace JalteTec.Setup
             // never exceeds the maximum.
             window.MinHeight = Math.Min(window.MinHeight, window.MaxHeight);
             window.MinWidth = Math.Min(window.MinWidth, window.MaxWidth);
-            T U<T>(string name) where T : class { return window.FindName(name) as T; }
-            U<System.Windows.Controls.TextBlock>("ErrorTitle").Text = failure.Title;
-            U<System.Windows.Controls.TextBlock>("ErrorText").Text = failure.Message;
-            U<System.Windows.Controls.TextBlock>("Version").Text = version;
-            U<System.Windows.Controls.TextBox>("Report").Text = journal.Text + "\r\n" + (journal.SavedPath == null ? "Журнал на диске: недоступен" : "Журнал: " + journal.SavedPath);
+            T Get<T>(string name) where T : class { return window.FindName(name) as T; }
+            Get<System.Windows.Controls.TextBlock>("ErrorTitle").Text = failure.Title;
+            Get<System.Windows.Controls.TextBlock>("ErrorText").Text = failure.Message;
+            Get<System.Windows.Controls.TextBlock>("Version").Text = version;
+            Get<System.Windows.Controls.TextBox>("Report").Text = journal.Text + "\r\n" + (journal.SavedPath == null ? "Журнал на диске: недоступен" : "Журнал: " + journal.SavedPath);
             // Whether the journal reached disk decides the status text, dot colour and export
             // action, and is captured once for the click handler.
             bool saved = journal.SavedPath != null;
-            U<System.Windows.Controls.TextBlock>("ReportTitle").Text = !saved ? "Не удалось записать журнал на диск" : (failure.StatusTitle ?? "Отчёт установщика сохранён");
-            U<System.Windows.Controls.TextBlock>("ReportText").Text = !saved ? "Сведения об ошибке остались в этом окне. Скопируй их перед закрытием и отправь в поддержку PRIME." : (failure.StatusMessage ?? "Он доступен, даже если приложение не запустилось. Сохрани копию и отправь её в поддержку PRIME.");
-            U<System.Windows.Shapes.Ellipse>("ReportDot").Fill = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString(saved ? "#19D3A2" : "#E8A93A");
-            var export = U<System.Windows.Controls.Button>("Export");
+            Get<System.Windows.Controls.TextBlock>("ReportTitle").Text = !saved ? "Не удалось записать журнал на диск" : (failure.StatusTitle ?? "Отчёт установщика сохранён");
+            Get<System.Windows.Controls.TextBlock>("ReportText").Text = !saved ? "Сведения об ошибке остались в этом окне. Скопируй их перед закрытием и отправь в поддержку PRIME." : (failure.StatusMessage ?? "Он доступен, даже если приложение не запустилось. Сохрани копию и отправь её в поддержку PRIME.");
+            Get<System.Windows.Shapes.Ellipse>("ReportDot").Fill = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString(saved ? "#19D3A2" : "#E8A93A");
+            var export = Get<System.Windows.Controls.Button>("Export");
             export.Content = saved ? "Сохранить отчёт" : "Скопировать сведения";
             export.Click += delegate
             {
@@ -189,22 +189,22 @@ namespace JalteTec.Setup
                         var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "Текстовый отчёт (*.txt)|*.txt", FileName = "PRIME-setup-" + version + ".txt", AddExtension = true, OverwritePrompt = true };
                         if (dialog.ShowDialog(window) != true) { return; }
                         journal.Export(dialog.FileName);
-                        U<System.Windows.Controls.TextBlock>("Notice").Text = "Копия отчёта сохранена. Прикрепи её в поддержке PRIME.";
+                        Get<System.Windows.Controls.TextBlock>("Notice").Text = "Копия отчёта сохранена. Прикрепи её в поддержке PRIME.";
                     }
                     else
                     {
                         // With no file on disk, the in-memory journal text is offered through the
                         // clipboard instead.
                         System.Windows.Clipboard.SetText(journal.Text);
-                        U<System.Windows.Controls.TextBlock>("Notice").Text = "Сведения скопированы. Вставь их в сообщение поддержке.";
+                        Get<System.Windows.Controls.TextBlock>("Notice").Text = "Сведения скопированы. Вставь их в сообщение поддержке.";
                     }
                 }
-                catch (Exception ex) { journal.Write("export", ex.GetType().Name + ": " + ex.Message); U<System.Windows.Controls.TextBox>("Report").Text = journal.Text; U<System.Windows.Controls.Expander>("Details").IsExpanded = true; U<System.Windows.Controls.TextBlock>("Notice").Text = "Не удалось сохранить или скопировать. Выдели текст в подробностях либо сохрани снимок окна."; }
+                catch (Exception ex) { journal.Write("export", ex.GetType().Name + ": " + ex.Message); Get<System.Windows.Controls.TextBox>("Report").Text = journal.Text; Get<System.Windows.Controls.Expander>("Details").IsExpanded = true; Get<System.Windows.Controls.TextBlock>("Notice").Text = "Не удалось сохранить или скопировать. Выдели текст в подробностях либо сохрани снимок окна."; }
             };
-            U<System.Windows.Controls.Button>("Close").Click += delegate { window.Close(); };
-            U<System.Windows.Controls.Button>("TitleClose").Click += delegate { window.Close(); };
-            U<System.Windows.Controls.Button>("Minimize").Click += delegate { window.WindowState = System.Windows.WindowState.Minimized; };
-            U<System.Windows.Controls.Border>("TitleBar").MouseLeftButtonDown += delegate (object sender, System.Windows.Input.MouseButtonEventArgs e)
+            Get<System.Windows.Controls.Button>("Close").Click += delegate { window.Close(); };
+            Get<System.Windows.Controls.Button>("TitleClose").Click += delegate { window.Close(); };
+            Get<System.Windows.Controls.Button>("Minimize").Click += delegate { window.WindowState = System.Windows.WindowState.Minimized; };
+            Get<System.Windows.Controls.Border>("TitleBar").MouseLeftButtonDown += delegate (object sender, System.Windows.Input.MouseButtonEventArgs e)
             {
                 // Dragging starts only from plain text or border areas so clicks on the title bar
                 // buttons still reach them.

@@ -108,9 +108,9 @@ namespace JalteTec.Setup
             window.Loaded+=(s,e)=>{ SyncMotion(); if(automatic && !automaticStarted){ automaticStarted=true; journal.Write("auto-update","Starting approved in-app update; normal elevation and preflight checks apply"); Start(); } };
             window.Closed+=(s,e)=>{ slides.Stop(); FreezeMotion(); SystemParameters.StaticPropertyChanged -= systemChange; };
             window.ShowDialog();
-            // Exit codes: 0 means success, and 10 means a failure that was not a cancel. 1 means
-            // cancelled or closed without ever finishing a run.
-            return result?.Ok==true ? 0 : (result!=null && !result.Cancelled ? 10 : 1);
+            // Exit codes: 0 means success, and ShownFailure (10) means a failure that was not a
+            // cancel. 1 means cancelled or closed without ever finishing a run.
+            return result?.Ok==true ? 0 : (result!=null && !result.Cancelled ? Program.ShownFailure : 1);
         }
         /// <summary>
         /// Animation runs only when the user has not paused it, system animations are on, high
@@ -172,14 +172,14 @@ namespace JalteTec.Setup
             Get<Button>("BtnInstall").IsEnabled=false; Get<Button>("BtnWaitRetry").Visibility=Visibility.Collapsed; Get<Button>("BtnWaitReport").Visibility=Visibility.Collapsed;
             try {
                 journal.Write("preflight","Elevated=" + new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator));
-                var native = new WindowsInstallOperations(journal, stage, target, backup, version);
+                var operations = new WindowsInstallOperations(journal, stage, target, backup, version);
                 // The checkbox values are read here on the UI thread, because the worker task must
                 // not touch controls.
                 if (uninstall) { bool restore=restoreChoice.IsChecked==true, keep=keepChoice.IsChecked==true;
                     // Dispatcher.Invoke is synchronous, so each phase's UI, including whether
                     // cancelling is allowed, is updated before the worker continues.
                     result = await Task.Run(() => UninstallWorkflow.Execute(new WindowsUninstallOperations(journal,stage,target,version),restore,keep,phase => window.Dispatcher.Invoke(new Action(() => UninstallPhase(phase))),() => cancel)); }
-                else result = await Task.Run(() => new InstallWorkflow(native, phase => window.Dispatcher.Invoke(new Action(() => Phase(phase))), stage, target).Execute(() => cancel));
+                else result = await Task.Run(() => new InstallWorkflow(operations, phase => window.Dispatcher.Invoke(new Action(() => Phase(phase))), stage, target).Execute(() => cancel));
             } catch(Exception e) {
                 var native = e as System.ComponentModel.Win32Exception;
                 journal.Write("setup", e.GetType().Name + "; native=" + (native != null ? native.NativeErrorCode.ToString() : "unknown"));
