@@ -14,15 +14,15 @@ public sealed class SessionFrames {
   public volatile bool Limited;
   public void Line(string line, bool include) {
     if (line == null || line.Length > 8192) return;
-    var header = line.Split(',');
+    var fields = line.Split(',');
     if (frameColumn < 0) {
-      for (var i = 0; i < header.Length; i++) { var name = header[i].Trim(' ', '"', '\uFEFF'); if (name == "MsBetweenPresents") frameColumn = i; if (name == "SwapChainAddress") chainColumn = i; }
+      for (var i = 0; i < fields.Length; i++) { var name = fields[i].Trim(' ', '"', '\uFEFF'); if (name == "MsBetweenPresents") frameColumn = i; if (name == "SwapChainAddress") chainColumn = i; }
       return;
     }
-    if (!include || frameColumn >= header.Length) return;
+    if (!include || frameColumn >= fields.Length) return;
     double frame;
-    if (!double.TryParse(header[frameColumn], NumberStyles.Float, CultureInfo.InvariantCulture, out frame) || double.IsNaN(frame) || double.IsInfinity(frame) || frame <= 0 || frame > 2000) return;
-    var key = chainColumn >= 0 && chainColumn < header.Length ? header[chainColumn] : "default";
+    if (!double.TryParse(fields[frameColumn], NumberStyles.Float, CultureInfo.InvariantCulture, out frame) || double.IsNaN(frame) || double.IsInfinity(frame) || frame <= 0 || frame > 2000) return;
+    var key = chainColumn >= 0 && chainColumn < fields.Length ? fields[chainColumn] : "default";
     System.Collections.Generic.List<double> values;
     if (!chains.TryGetValue(key, out values)) { if (chains.Count >= 4) return; values = new System.Collections.Generic.List<double>(); chains.Add(key, values); }
     if (count >= 50000) { Limited = true; return; }
@@ -51,7 +51,7 @@ public sealed class SessionFrames {
 
 public static class SessionSampler {
   private struct Limits { public long ProcessTime; public long JobTime; public uint Flags; public UIntPtr MinWs; public UIntPtr MaxWs; public uint Active; public UIntPtr Affinity; public uint Priority; public uint Scheduling; }
-  private struct Io { public ulong A, B, C, D, E, F; }
+  private struct Io { public ulong ReadOperations, WriteOperations, OtherOperations, ReadBytes, WriteBytes, OtherBytes; }
   private struct Extended { public Limits Basic; public Io Io; public UIntPtr ProcessMemory, JobMemory, PeakProcess, PeakJob; }
   [StructLayout(LayoutKind.Sequential)] private struct Wnode { public uint Size, Provider; public ulong Context; public long Time; public Guid Guid; public uint Clock, Flags; }
   [StructLayout(LayoutKind.Sequential)] private struct TraceProperties { public Wnode Node; public uint BufferSize, Min, Max, FileSize, Mode, Flush, Enable; public int Age; public uint Buffers, Free, EventsLost, Written, LogLost, RealLost; public IntPtr Thread; public uint FileOffset, NameOffset; }
