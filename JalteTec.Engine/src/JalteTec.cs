@@ -20,10 +20,10 @@ namespace JalteTec.Engine
     {
         public static bool CanManageForCurrentUser(int pid, long started, string path)
         {
-            // The handle is opened with 0x1000 only, and every check runs against this same
+            // The handle is opened with Native.Query only, and every check runs against this same
             // handle. The start-time comparison makes sure the PID has not been reused by another
             // process.
-            IntPtr limited = Native.OpenProcess(0x1000, false, pid);
+            IntPtr limited = Native.OpenProcess(Native.Query, false, pid);
             if (limited == IntPtr.Zero) return false;
             try
             {
